@@ -159,11 +159,8 @@ namespace WelbeTix
                                 }
                             }
 
-                            foreach (var pattern in vmPatterns)
+                            foreach (var (pat, vmType) in vmPatterns)
                             {
-                                string pat = pattern.pattern;
-                                string vmType = pattern.vmType;
-
                                 if (val.Contains(pat))
                                 {
                                     if (pat == "virtual machine")
