@@ -232,7 +232,7 @@ namespace WelbeTix
                     sys32 = @"C:\Windows\System32";
                 }
                 string driversPath = Path.Combine(sys32, "drivers");
-                var vmDrivers = new[] {
+                (string fileName, string vmType)[] vmDrivers = {
                     ("vmmouse.sys", "VMware"),
                     ("vmhgfs.sys", "VMware"),
                     ("vboxguest.sys", "VirtualBox"),
@@ -241,12 +241,12 @@ namespace WelbeTix
 
                 foreach (var drv in vmDrivers)
                 {
-                    string fullPath = Path.Combine(driversPath, drv.Item1);
+                    string fullPath = Path.Combine(driversPath, drv.fileName);
                     if (File.Exists(fullPath))
                     {
                         result.IsVirtualMachine = true;
-                        if (result.VmType == "none") result.VmType = drv.Item2;
-                        result.Indicators.Add($"Phát hiện driver máy ảo đặc trưng trong System32\\drivers: {drv.Item1}");
+                        if (result.VmType == "none") result.VmType = drv.vmType;
+                        result.Indicators.Add($"Phát hiện driver máy ảo đặc trưng trong System32\\drivers: {drv.fileName}");
                     }
                 }
             }
